@@ -31,7 +31,7 @@ namespace ClockTimer_Namespace
             if (TimeList.IndexOf(new DateTime(1, 1, 1, NewTime.Hour, NewTime.Minute, 0)) == -1)
             {
                 TimeList.Add(new DateTime(1, 1, 1, NewTime.Hour, NewTime.Minute, 0));
-                LastTime = LastTime.AddMinutes(-1);
+                LastTime = DateTime.MaxValue; // never the current minute: the next tick looks at it again
             }
         }
         public void ClearTimes()

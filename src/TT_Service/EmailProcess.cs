@@ -387,6 +387,7 @@ namespace TT_Service
                         tmpCurEntityCode = CurEntityCode;                        
                         tmpCurIDSites = CurIDSites;
                         tmpEmailConfigID = CurEmailConfigID;
+                        tmpCurEmailConfigName = CurEmailConfigName;
                     } //End of while reading records                                       
                     
                     if (MsgBody1.Length > 0)
