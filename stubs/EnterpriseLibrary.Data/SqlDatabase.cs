@@ -1,7 +1,6 @@
 // Stand-in for Microsoft.Practices.EnterpriseLibrary.Data (Enterprise Library's Data Access Application Block),
 // which NuGet does not serve here. It holds only the members that Truck Tracker Service calls, and does their
 // work over System.Data.SqlClient.
-using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
@@ -29,7 +28,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data.Sql
             DbParameter prm = Command.CreateParameter();
             prm.ParameterName = Name;
             prm.DbType = Type;
-            prm.Value = Value ?? DBNull.Value;
+            prm.Value = Value;
             Command.Parameters.Add(prm);
         }
 

@@ -110,6 +110,18 @@ namespace TT_Service.Tests
         }
 
         [Fact]
+        public void ErrorLogWritesToTheApplicationLogByMode()
+        {
+            ErrorLog Log = new ErrorLog(h.Conn("TruckTracker"));
+            Log.WriteError(ErrLogMode.All, "Warning written", System.Diagnostics.EventLogEntryType.Warning);
+            Log.WriteError(ErrLogMode.AppEventLog, "Information written");
+            Log.WriteError(ErrLogMode.Debug, "Not written");
+            Assert.Equal(new[] { "Warning written", "Information written" }, Hosts.EventLogMessages());
+            Assert.Equal(new[] { System.Diagnostics.EventLogEntryType.Warning, System.Diagnostics.EventLogEntryType.Information },
+                new System.Diagnostics.EventLog("Application").Entries.Cast<System.Diagnostics.EventLogEntry>().Select(e => e.EntryType).ToArray());
+        }
+
+        [Fact]
         public void ServiceStartsUnderMonoServiceAndStopsWhenKilled()
         {
             string Dir = Path.Combine(h.Folder, "service");
