@@ -68,7 +68,10 @@ namespace TT_Service
                         Msg.From = From;
                         foreach (string strRecipient in Recipients.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            Msg.To.Add(strRecipient.Trim());
+                            if (strRecipient.Trim() != string.Empty)
+                            {
+                                Msg.To.Add(strRecipient.Trim());
+                            }
                         }
                         Msg.Subject = Subject;
                         Msg.Body = MsgBody.ToString();

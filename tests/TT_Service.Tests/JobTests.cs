@@ -51,7 +51,7 @@ namespace TT_Service.Tests
         public void RemindersGoOutAtTheSendTimeOneMessagePerConfiguration()
         {
             while (DateTime.Now.Second > 35) Thread.Sleep(500);
-            string Db = h.NewDatabase(DateTime.Now.ToString("HH:mm"), "127.0.0.1", "a@example.com;b@example.com");
+            string Db = h.NewDatabase(DateTime.Now.ToString("HH:mm"), "127.0.0.1", "a@example.com; ;b@example.com, ");
             EmailReminderProcess erp = new EmailReminderProcess(h.Conn(Db), false);
             string Done = "E-mail Processing For Database TruckTracker Completed successfully.";
             Assert.True(Hosts.WaitFor(() => Hosts.EventLogMessages().Contains(Done), 40));
