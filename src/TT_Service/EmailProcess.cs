@@ -255,7 +255,7 @@ namespace TT_Service
             string tmpCurEntityCode = string.Empty;
             StringBuilder MsgBody1 = new StringBuilder();
             List<int> ListOfHistoryIDs = new List<int>();             
-            SendEmailResponse er1;
+            SendEmailResponse SendResponse;
             SqlDataReader EmailReminders = null;
 
             try
@@ -349,8 +349,8 @@ namespace TT_Service
                                 if (tmpRecipient.Contains("@"))
                                 {
 
-                                    er1 = p.SendEmail(tmpEmailConfigID, tmpCurIDSites, CompileHistoryList(ListOfHistoryIDs), tmpRecipient, "Truck Tracker Reminder - " + tmpCurEmailConfigName, MsgBody1);
-                                    if (er1 != SendEmailResponse.Success) IsEmailError = true;
+                                    SendResponse = p.SendEmail(tmpEmailConfigID, tmpCurIDSites, CompileHistoryList(ListOfHistoryIDs), tmpRecipient, "Truck Tracker Reminder - " + tmpCurEmailConfigName, MsgBody1);
+                                    if (SendResponse != SendEmailResponse.Success) IsEmailError = true;
                                 }
                                 else
                                 {
@@ -404,8 +404,8 @@ namespace TT_Service
                         tmpRecipient = GetRecipients(CurEmailConfigID, strSpecficDBConn);
                         if (tmpRecipient.Contains("@"))
                         {
-                            er1 = p.SendEmail(CurEmailConfigID, CurIDSites, CompileHistoryList(ListOfHistoryIDs), tmpRecipient, "Truck Tracker Reminder - " + CurEmailConfigName, MsgBody1);
-                            if (er1 != SendEmailResponse.Success) IsEmailError = true;
+                            SendResponse = p.SendEmail(CurEmailConfigID, CurIDSites, CompileHistoryList(ListOfHistoryIDs), tmpRecipient, "Truck Tracker Reminder - " + CurEmailConfigName, MsgBody1);
+                            if (SendResponse != SendEmailResponse.Success) IsEmailError = true;
                         }
                         else
                         {
