@@ -114,7 +114,7 @@ namespace TT_Service
                     er.WriteError(ErrLogMode.All, "Email Reminders Disabled", EventLogEntryType.Information);
                 }
             }
-            catch (InvalidCastException ie)
+            catch (InvalidCastException)
             {
                 er.WriteError(ErrLogMode.Debug, "Invalid Setting In E-mail Reminders", EventLogEntryType.Error);
             }
