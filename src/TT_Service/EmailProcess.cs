@@ -256,7 +256,7 @@ namespace TT_Service
             StringBuilder MsgBody1 = new StringBuilder();
             List<int> ListOfHistoryIDs = new List<int>();             
             SendEmailResponse SendResponse;
-            SqlDataReader EmailReminders = null;
+            IDataReader EmailReminders = null;
 
             try
             {
@@ -265,7 +265,7 @@ namespace TT_Service
                     SqlDatabase dbSql = new SqlDatabase(strSpecficDBConn);
                     DbCommand cmdEmailReminders = dbSql.GetStoredProcCommand("Email_GetListOfAlerts");
                     cmdEmailReminders.CommandTimeout = 6000; // 100 minutes
-                    EmailReminders = (SqlDataReader)dbSql.ExecuteReader(cmdEmailReminders);
+                    EmailReminders = dbSql.ExecuteReader(cmdEmailReminders);
 
                     while (EmailReminders.Read() && ContinueProcessingEmails)
                     {
