@@ -126,7 +126,6 @@ namespace TT_Service
             try
             {
                     string BinDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\",@"");
-                    string ProgName = System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", @"");
                     BinDir += @"\Truck Tracker Service.Log";
                     using (StreamWriter sw = File.AppendText(BinDir))
                     {
