@@ -8,11 +8,11 @@ using Xunit;
 
 namespace TT_Service.Tests
 {
-    public class JobTests : IClassFixture<Hosts>
+    public class ServiceTests : IClassFixture<Hosts>
     {
         private readonly Hosts h;
 
-        public JobTests(Hosts Hosts)
+        public ServiceTests(Hosts Hosts)
         {
             h = Hosts;
             h.NewEventLog();
