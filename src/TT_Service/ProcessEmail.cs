@@ -66,7 +66,7 @@ namespace TT_Service
                     using (SmtpClient Smtp = new SmtpClient(strServer, Port))
                     {
                         Msg.From = From;
-                        foreach (string strRecipient in Recipients.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string strRecipient in Recipients.Split(new char[] { ';', ',' }))
                         {
                             if (strRecipient.Trim() != string.Empty)
                             {
